@@ -327,7 +327,7 @@ namespace NORBEZA.Reborn.Managers
                 try
                 {
                     return FileDownloadHelper.DownloadStringSync(serverConfigUrl, userAgent: "Mozilla/5.0",
-                        timeoutMs: ServerVersionTimeoutMs, allowGatewayHtmlError: true);
+                        timeoutMs: ServerVersionTimeoutMs, allowChromiumFallback: true);
                 }
                 catch (Exception ex) when (attempt < ServerVersionMaxAttempts && IsTransientNetworkError(ex))
                 {

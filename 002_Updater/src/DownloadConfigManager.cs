@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 
 namespace Updater
 {
@@ -9,7 +10,12 @@ namespace Updater
 
         public static string GetUpdaterUpdateUrl()
         {
-            return DOWNLOAD_BASE_URL + "/launcher/" + UPDATER_UPDATE_FILE;
+            // The appSettings key DownloadBaseUrl points the Updater at another server; empty or
+            // absent keeps the built-in base.
+            String baseUrl = ConfigurationManager.AppSettings["DownloadBaseUrl"];
+            if (String.IsNullOrWhiteSpace(baseUrl))
+                baseUrl = DOWNLOAD_BASE_URL;
+            return baseUrl.TrimEnd('/') + "/launcher/" + UPDATER_UPDATE_FILE;
         }
     }
 }
