@@ -90,9 +90,9 @@ namespace NORBEZA.Reborn.Managers
             }
 
             var answers = new JavaScriptSerializer().Deserialize<DohResponse>(json)?.Answer ?? new List<DohAnswer>();
-            foreach (DohAnswer answer in answers.Where(a => a.type == ARecordType))
+            foreach (DohAnswer answer in answers.Where(a => a.Type == ARecordType))
             {
-                if (IPAddress.TryParse(answer.data, out IPAddress ip) && ip.AddressFamily == AddressFamily.InterNetwork)
+                if (IPAddress.TryParse(answer.Data, out IPAddress ip) && ip.AddressFamily == AddressFamily.InterNetwork)
                     return ip;
             }
 
@@ -106,8 +106,8 @@ namespace NORBEZA.Reborn.Managers
 
         private class DohAnswer
         {
-            public int type { get; set; }
-            public string data { get; set; }
+            public int Type { get; set; }
+            public string Data { get; set; }
         }
     }
 }
