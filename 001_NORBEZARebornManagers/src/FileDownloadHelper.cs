@@ -235,7 +235,7 @@ namespace NORBEZA.Reborn.Managers
                     OnFallbackUsed?.Invoke("Trying OpenSSL curl first (-PreferOpenSslCurl)");
                     return await DownloadStringOpenSslCurlAsync(url, timeoutMs, cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception prefEx)
+                catch (Exception prefEx) when (!(prefEx is OperationCanceledException))
                 {
                     OnFallbackUsed?.Invoke($"OpenSSL curl preferred attempt failed ({prefEx.Message}); falling back to Schannel");
                 }
@@ -320,7 +320,7 @@ namespace NORBEZA.Reborn.Managers
                     reportBytesDownloaded?.Invoke(preferredBytes);
                     return preferredBytes;
                 }
-                catch (Exception prefEx)
+                catch (Exception prefEx) when (!(prefEx is OperationCanceledException))
                 {
                     OnFallbackUsed?.Invoke($"OpenSSL curl preferred attempt failed ({prefEx.Message}); falling back to Schannel");
                 }
@@ -601,7 +601,7 @@ namespace NORBEZA.Reborn.Managers
             if (!string.IsNullOrEmpty(hostHeaderOverride))
                 request.Host = hostHeaderOverride;
 
-            using (WebResponse response = await request.GetResponseAsync().ConfigureAwait(false))
+            using (WebResponse response = await GetResponseAsync(request, cancellationToken).ConfigureAwait(false))
             using (Stream responseStream = response.GetResponseStream())
             {
                 if (responseStream == null)
@@ -612,6 +612,27 @@ namespace NORBEZA.Reborn.Managers
                 {
                     return await reader.ReadToEndAsync().ConfigureAwait(false);
                 }
+            }
+        }
+
+        /// <summary>
+        /// GetResponseAsync applies neither request.Timeout nor a cancellation token, so the wait
+        /// for the response headers is bounded here, and the request is aborted when it ends.
+        /// </summary>
+        private static async Task<WebResponse> GetResponseAsync(HttpWebRequest request, CancellationToken cancellationToken)
+        {
+            using (var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                Task<WebResponse> responseTask = request.GetResponseAsync();
+                Task finished = await Task.WhenAny(responseTask, Task.Delay(request.Timeout, waitCts.Token)).ConfigureAwait(false);
+                waitCts.Cancel();
+                if (finished != responseTask)
+                {
+                    request.Abort();
+                    cancellationToken.ThrowIfCancellationRequested();
+                    throw new WebException("The operation has timed out", WebExceptionStatus.Timeout);
+                }
+                return await responseTask.ConfigureAwait(false);
             }
         }
 
@@ -702,16 +723,16 @@ namespace NORBEZA.Reborn.Managers
             var request = (HttpWebRequest)WebRequest.Create(fileUrl);
             request.Method = "GET";
             request.UserAgent = userAgent ?? "Launcher/1.0";
-            // No limit on waiting for the response headers. Stalls while reading the body are
-            // bounded instead by ReadWriteTimeout, which applies per read rather than to the whole
-            // transfer.
-            request.Timeout = -1;
+            // The wait for the response headers is bounded like a single read. Stalls while
+            // reading the body are bounded by ReadWriteTimeout, which applies per read rather than
+            // to the whole transfer.
+            request.Timeout = ReadWriteTimeoutMs;
             request.ReadWriteTimeout = ReadWriteTimeoutMs;
             request.AllowAutoRedirect = true;
             if (!string.IsNullOrEmpty(hostHeaderOverride))
                 request.Host = hostHeaderOverride;
 
-            using (WebResponse response = await request.GetResponseAsync().ConfigureAwait(false))
+            using (WebResponse response = await GetResponseAsync(request, cancellationToken).ConfigureAwait(false))
             using (Stream responseStream = response.GetResponseStream())
             {
                 if (responseStream == null)

@@ -202,11 +202,9 @@ namespace NORBEZA.Reborn.Managers
         /// </summary>
         public void SetComplete()
         {
-            // The status set here is "ready_to_play", which is neither value IsGameReadyToPlay
-            // accepts, so after SetComplete that property stays false.
             UpdateProgress(100);
             UpdateCurrentFileProgress(100);
-            UpdateStatus("ready_to_play");
+            UpdateStatus("game_ready_to_play");
         }
         
         /// <summary>

@@ -26,12 +26,12 @@ namespace NORBEZA.Reborn.Managers
         private readonly string _configFilePath;
         private BranchConfig _branchConfig;
         /// <summary>
-        /// Guards the cached server version and the success flag, which are read from the UI thread
-        /// while a check runs on a worker thread.
+        /// Serialises the checks that write the cached server version and the success flag. The
+        /// UI thread reads both fields without it, so it never waits for a check in progress.
         /// </summary>
         private readonly object _serverVersionLock = new object();
-        private bool _lastServerVersionCheckSucceeded;
-        private string _lastKnownServerVersion;
+        private volatile bool _lastServerVersionCheckSucceeded;
+        private volatile string _lastKnownServerVersion;
         /// <summary>
         /// Each of up to three attempts may wait 15 s, with 2 s between them, so a fully failing
         /// check blocks its thread for about 3 × 15 + 2 × 2 = 49 s.
@@ -42,12 +42,12 @@ namespace NORBEZA.Reborn.Managers
 
         public string LastKnownServerVersion
         {
-            get { lock (_serverVersionLock) { return _lastKnownServerVersion; } }
+            get { return _lastKnownServerVersion; }
         }
 
         public bool LastServerVersionCheckSucceeded
         {
-            get { lock (_serverVersionLock) { return _lastServerVersionCheckSucceeded; } }
+            get { return _lastServerVersionCheckSucceeded; }
         }
         
         // Events for communication with UI/Launcher

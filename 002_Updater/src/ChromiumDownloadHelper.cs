@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -140,8 +140,14 @@ namespace Updater
                         })();";
 
                     reportProgress?.Invoke(40);
-                    string raw = await core.ExecuteScriptAsync(scriptFetch).ConfigureAwait(true);
-                    string base64 = DecodeScriptStringResult(raw);
+                    // ExecuteScriptAsync does not wait for the async function's Promise and returns
+                    // "{}", so the fetch runs through DevTools Runtime.evaluate, which awaits it.
+                    var serializer = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
+                    string raw = await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(
+                        new { expression = scriptFetch, awaitPromise = true, returnByValue = true })).ConfigureAwait(true);
+                    Object value = null;
+                    serializer.Deserialize<Dictionary<String, Dictionary<String, Object>>>(raw)["result"]?.TryGetValue("value", out value);
+                    string base64 = value as String;
                     if (String.IsNullOrWhiteSpace(base64))
                         throw new IOException("Chromium fetch returned empty update payload.");
 
@@ -167,15 +173,6 @@ namespace Updater
 
                 TryDelete(tempPath);
             }
-        }
-
-        private static String DecodeScriptStringResult(String raw)
-        {
-            if (String.IsNullOrEmpty(raw) || raw == "null")
-                return null;
-            if (raw.Length >= 2 && raw[0] == '"' && raw[raw.Length - 1] == '"')
-                return Regex.Unescape(raw.Substring(1, raw.Length - 2));
-            return raw;
         }
 
         private static void TryDelete(string path)

@@ -92,6 +92,39 @@ namespace NORBEZA.Reborn.Managers.Tests
         }
 
         /// <summary>
+        /// The server takes each request and answers nothing until the test ends.
+        /// </summary>
+        [Fact]
+        public async Task SilentServer_CancelledStringAndFileDownloads_StopAtOnce()
+        {
+            string destination = Path.Combine(_folder, "patch.pk2");
+            using (var release = new ManualResetEventSlim())
+            using (var server = new LocalHttpServer(context =>
+            {
+                release.Wait();
+                LocalHttpServer.Reply(context, 200, TestFiles.Utf8("late"));
+            }))
+            using (var cancel = new CancellationTokenSource(500))
+            {
+                try
+                {
+                    Task stringDownload = FileDownloadHelper.DownloadStringAsync(server.BaseUrl + "/patcher_config.xml", cancellationToken: cancel.Token);
+                    Task fileDownload = FileDownloadHelper.DownloadToFileAsync(server.BaseUrl + "/patch.pk2", destination, null, null, cancellationToken: cancel.Token);
+                    await Task.WhenAny(Task.WhenAll(stringDownload, fileDownload), Task.Delay(5000));
+
+                    Assert.True(stringDownload.IsCompleted && fileDownload.IsCompleted, "a download went on after cancellation");
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stringDownload);
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => fileDownload);
+                    Assert.False(File.Exists(destination));
+                }
+                finally
+                {
+                    release.Set();
+                }
+            }
+        }
+
+        /// <summary>
         /// The native client's connection is closed before any answer; curl, known by its user
         /// agent, is answered.
         /// </summary>

@@ -44,8 +44,8 @@ namespace NORBEZA.Reborn.Managers.Tests
 
                     uiManager.SetComplete();
                     Assert.Equal(100, uiManager.GetCurrentProgress());
-                    Assert.Equal("ready_to_play", uiManager.CurrentStatus);
-                    Assert.False(uiManager.IsGameReadyToPlay);
+                    Assert.Equal("game_ready_to_play", uiManager.CurrentStatus);
+                    Assert.True(uiManager.IsGameReadyToPlay);
 
                     uiManager.ResetProgress();
                     Assert.Equal(0, uiManager.GetCurrentFileProgress());
@@ -65,7 +65,7 @@ namespace NORBEZA.Reborn.Managers.Tests
                 string[] notSent = log.Split('\n').Where(line => line.Contains("message not sent")).ToArray();
                 Assert.Equal(9, notSent.Length);
                 Assert.Contains(notSent, line => line.Contains("{\"type\":\"progress\",\"completeProgress\":40,\"currentProgress\":0,"));
-                Assert.Contains(notSent, line => line.Contains("{\"type\":\"status\",\"status\":\"ready_to_play\"}"));
+                Assert.Equal(2, notSent.Count(line => line.Contains("{\"type\":\"status\",\"status\":\"game_ready_to_play\"}")));
             }
         }
     }

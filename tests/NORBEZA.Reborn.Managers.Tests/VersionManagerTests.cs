@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using NORBEZA.Reborn.UI;
@@ -96,6 +97,41 @@ namespace NORBEZA.Reborn.Managers.Tests
                 Assert.Empty(_downloadRequests);
                 Assert.Empty(_updatesAvailable);
                 Assert.False(manager.LastServerVersionCheckSucceeded);
+            }
+        }
+
+        /// <summary>
+        /// The server holds the check's request until the version has been read from another
+        /// thread, as the launcher's UI thread does.
+        /// </summary>
+        [Fact]
+        public async Task ServerVersionReads_DoNotWaitForACheckInProgress()
+        {
+            WriteLocalConfig("1.2", "EN");
+            using (var release = new ManualResetEventSlim())
+            using (var server = new LocalHttpServer(context =>
+            {
+                release.Wait();
+                LocalHttpServer.Serve("/live/patcher_config.xml", TestFiles.Utf8("<Versions><op ver=\"1.3\" /></Versions>"))(context);
+            }))
+            {
+                var manager = CreateManager(server.BaseUrl + "/live");
+                Task<string> check = Task.Run(() => manager.GetLatestServerVersion(false));
+                try
+                {
+                    Assert.True(SpinWait.SpinUntil(() => !server.Requests.IsEmpty, 5000));
+                    Task<bool> read = Task.Run(() => manager.LastKnownServerVersion == null && !manager.LastServerVersionCheckSucceeded);
+                    Assert.Same(read, await Task.WhenAny(read, Task.Delay(2000)));
+                    Assert.True(await read);
+                }
+                finally
+                {
+                    release.Set();
+                }
+
+                Assert.Equal("1.3", await check);
+                Assert.Equal("1.3", manager.LastKnownServerVersion);
+                Assert.True(manager.LastServerVersionCheckSucceeded);
             }
         }
 
