@@ -234,9 +234,9 @@ namespace NORBEZA.Reborn.Managers
 
         /// <summary>
         /// ExecuteScriptAsync does not wait for a Promise, so the script runs through the DevTools
-        /// Runtime.evaluate method with awaitPromise.
+        /// Runtime.evaluate method with awaitPromise. The Updater's ChromiumDownloadHelper uses it too.
         /// </summary>
-        private static async Task<string> EvaluatePromiseAsync(CoreWebView2 core, string expression)
+        internal static async Task<string> EvaluatePromiseAsync(CoreWebView2 core, string expression)
         {
             var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             string parameters = serializer.Serialize(new Dictionary<string, object>

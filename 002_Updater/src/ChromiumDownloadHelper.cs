@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using NORBEZA.Reborn.Managers;
 
 namespace Updater
 {
@@ -142,12 +142,7 @@ namespace Updater
                     reportProgress?.Invoke(40);
                     // ExecuteScriptAsync does not wait for the async function's Promise and returns
                     // "{}", so the fetch runs through DevTools Runtime.evaluate, which awaits it.
-                    var serializer = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
-                    string raw = await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(
-                        new { expression = scriptFetch, awaitPromise = true, returnByValue = true })).ConfigureAwait(true);
-                    Object value = null;
-                    serializer.Deserialize<Dictionary<String, Dictionary<String, Object>>>(raw)["result"]?.TryGetValue("value", out value);
-                    string base64 = value as String;
+                    string base64 = await WebView2HttpFallback.EvaluatePromiseAsync(core, scriptFetch).ConfigureAwait(true);
                     if (String.IsNullOrWhiteSpace(base64))
                         throw new IOException("Chromium fetch returned empty update payload.");
 
