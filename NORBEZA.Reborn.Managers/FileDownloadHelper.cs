@@ -141,11 +141,11 @@ namespace NORBEZA.Reborn.Managers
 
             // HostNotFound, TryAgain and NoRecovery are all treated as lookup failures, including
             // the transient TryAgain.
-            if (ex is System.Net.Sockets.SocketException sockEx)
+            if (ex is SocketException sockEx)
             {
-                if (sockEx.SocketErrorCode == System.Net.Sockets.SocketError.HostNotFound
-                    || sockEx.SocketErrorCode == System.Net.Sockets.SocketError.TryAgain
-                    || sockEx.SocketErrorCode == System.Net.Sockets.SocketError.NoRecovery)
+                if (sockEx.SocketErrorCode == SocketError.HostNotFound
+                    || sockEx.SocketErrorCode == SocketError.TryAgain
+                    || sockEx.SocketErrorCode == SocketError.NoRecovery)
                     return true;
             }
 
@@ -276,7 +276,7 @@ namespace NORBEZA.Reborn.Managers
                 while (!task.IsCompleted)
                 {
                     Application.DoEvents();
-                    System.Threading.Thread.Sleep(5);
+                    Thread.Sleep(5);
                 }
             }
             // GetResult rethrows the original exception rather than an AggregateException, so
@@ -651,23 +651,23 @@ namespace NORBEZA.Reborn.Managers
                 return false;
             }
             // An IPv4 literal URL is returned unchanged. Its own text becomes the Host value.
-            if (System.Net.IPAddress.TryParse(uri.Host, out System.Net.IPAddress? literalIp)
-                && literalIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+            if (IPAddress.TryParse(uri.Host, out IPAddress? literalIp)
+                && literalIp.AddressFamily == AddressFamily.InterNetwork)
             {
                 ipv4Url = url;
                 originalHost = uri.Host;
                 return true;
             }
 
-            System.Net.IPAddress[]? ipv4;
-            try { ipv4 = System.Net.Dns.GetHostAddresses(uri.Host); }
+            IPAddress[]? ipv4;
+            try { ipv4 = Dns.GetHostAddresses(uri.Host); }
             catch { ipv4 = null; }
             // Only the first IPv4 address is used. IPv6 results are ignored, and resolver
             // exceptions count as no result.
-            System.Net.IPAddress? ipv4Pick = ipv4?.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            IPAddress? ipv4Pick = ipv4?.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 
             // When the OS resolver yields no IPv4 address, fall back to a DNS-over-HTTPS lookup.
-            if (ipv4Pick == null && DnsOverHttpsResolver.TryResolveIpv4(uri.Host, out System.Net.IPAddress? dohIp))
+            if (ipv4Pick == null && DnsOverHttpsResolver.TryResolveIpv4(uri.Host, out IPAddress? dohIp))
             {
                 ipv4Pick = dohIp;
             }

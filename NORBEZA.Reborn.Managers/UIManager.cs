@@ -388,7 +388,7 @@ namespace NORBEZA.Reborn.Managers
                     // BeginInvoke does not wait, so the sender keeps going while the web call runs
                     // later on the UI thread; the status read inside the callback is whatever
                     // _internalStatus holds by then, not when progress was set.
-                    _mainForm.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
+                    _mainForm.BeginInvoke(new MethodInvoker(() =>
                     {
                         try
                         {
@@ -427,7 +427,7 @@ namespace NORBEZA.Reborn.Managers
                 {
                     // Sends the status exactly as passed, so a null status reaches the page as
                     // null even though CurrentStatus reports an empty string.
-                    _mainForm.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
+                    _mainForm.BeginInvoke(new MethodInvoker(() =>
                     {
                         try
                         {

@@ -36,7 +36,7 @@ namespace Updater
         {
             EnableCompatibleTls();
             WriteLog("Updater started.");
-            WriteLog("OpenSSL curl mode: " + NORBEZA.Reborn.Managers.LauncherLaunchArgs.ModeLabel);
+            WriteLog("OpenSSL curl mode: " + LauncherLaunchArgs.ModeLabel);
             statuslabel.Text = "Initializing update process...";
             progressBar1.Value = 0;
             await Task.Delay(300).ConfigureAwait(true);
