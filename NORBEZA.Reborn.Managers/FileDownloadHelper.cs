@@ -580,10 +580,10 @@ namespace NORBEZA.Reborn.Managers
 
         private static async Task<string> DownloadStringNativeIpv4Async(string url, string userAgent, int timeoutMs, CancellationToken cancellationToken)
         {
-            // Error 10047 (WSAEAFNOSUPPORT) is a SocketException, so the Schannel fallback's catch
-            // filter lets the chain continue to Chromium and curl.
+            // A missing IPv4 address is thrown as a SocketException, so the Schannel fallback's
+            // catch filter lets the chain continue to Chromium and curl.
             if (!TryBuildIpv4RequestUrl(url, out string? ipv4Url, out string? originalHost))
-                throw new SocketException(10047); // WSAEAFNOSUPPORT — no IPv4 path available for this host.
+                throw new SocketException((int)SocketError.AddressFamilyNotSupported); // No IPv4 path available for this host.
             return await DownloadStringNativeCoreAsync(ipv4Url!, originalHost, userAgent, timeoutMs, cancellationToken).ConfigureAwait(false);
         }
 
@@ -706,7 +706,7 @@ namespace NORBEZA.Reborn.Managers
             CancellationToken cancellationToken)
         {
             if (!TryBuildIpv4RequestUrl(fileUrl, out string? ipv4Url, out string? originalHost))
-                throw new SocketException(10047);
+                throw new SocketException((int)SocketError.AddressFamilyNotSupported);
             return await DownloadToTempCoreAsync(ipv4Url!, originalHost, tempPath, userAgent, reportProgress, expectedFileSize, reportBytesDownloaded, cancellationToken).ConfigureAwait(false);
         }
 
