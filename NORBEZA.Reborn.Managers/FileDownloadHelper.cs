@@ -659,12 +659,12 @@ namespace NORBEZA.Reborn.Managers
                 return true;
             }
 
-            IPAddress[]? ipv4;
-            try { ipv4 = Dns.GetHostAddresses(uri.Host); }
-            catch { ipv4 = null; }
+            IPAddress[]? addresses;
+            try { addresses = Dns.GetHostAddresses(uri.Host); }
+            catch { addresses = null; }
             // Only the first IPv4 address is used. IPv6 results are ignored, and resolver
             // exceptions count as no result.
-            IPAddress? ipv4Pick = ipv4?.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+            IPAddress? ipv4Pick = addresses?.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 
             // When the OS resolver yields no IPv4 address, fall back to a DNS-over-HTTPS lookup.
             if (ipv4Pick == null && DnsOverHttpsResolver.TryResolveIpv4(uri.Host, out IPAddress? dohIp))
