@@ -195,7 +195,7 @@ namespace NORBEZA.Reborn.Managers
                 _loggingManager.LogInfo($"Update available: local {localVersion} -> server {serverVersion}, starting download process");
 
                 checksumUrl = _languageManager.GetLanguageChecksumUrl(languageCode, _branchConfig);
-                localPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "");
+                localPath = AppDomain.CurrentDomain.BaseDirectory;
                 serverUrl = _languageManager.GetLanguageServerUrl(languageCode, _branchConfig);
                 baseChecksumUrl = _languageManager.GetLanguageChecksumUrl("EN", _branchConfig);
                 baseServerUrl = _languageManager.GetLanguageServerUrl("EN", _branchConfig);
@@ -300,8 +300,7 @@ namespace NORBEZA.Reborn.Managers
                         webResponse.StatusCode == HttpStatusCode.ServiceUnavailable)
                     {
                         _loggingManager.LogWarning($"Server access denied or unavailable ({webResponse.StatusCode}). Using local version.");
-                        var localVersion = GetLocalVersion(out var _);
-                        return localVersion;
+                        return GetLocalVersion(out _);
                     }
                 }
 
@@ -430,7 +429,6 @@ namespace NORBEZA.Reborn.Managers
                 
                 if (versionNode != null)
                 {
-                    var oldVersion = versionNode.Attributes["ver"]?.Value ?? "0.0";
                     // Assumes the ver attribute exists. If only the node exists, this throws and
                     // the catch returns false.
                     versionNode.Attributes["ver"].Value = newVersion;
