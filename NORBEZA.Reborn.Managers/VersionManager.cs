@@ -1,17 +1,11 @@
 using System;
 using System.Threading.Tasks;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Xml;
 using System.Reflection;
 using System.Threading;
 using NORBEZA.Reborn.UI;
-using Microsoft.Web.WebView2.WinForms;
-using System.Windows.Forms;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 namespace NORBEZA.Reborn.Managers
 {
     /// <summary>
