@@ -234,7 +234,8 @@ namespace NORBEZA.Reborn.Managers
 
         /// <summary>
         /// ExecuteScriptAsync does not wait for a Promise, so the script runs through the DevTools
-        /// Runtime.evaluate method with awaitPromise. The Updater's ChromiumDownloadHelper uses it too.
+        /// Runtime.evaluate method with awaitPromise. The Updater's ChromiumDownloadHelper uses it
+        /// too.
         /// </summary>
         internal static async Task<string> EvaluatePromiseAsync(CoreWebView2 core, string expression)
         {

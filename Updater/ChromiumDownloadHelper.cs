@@ -139,8 +139,6 @@ namespace Updater
                         })();";
 
                     reportProgress?.Invoke(40);
-                    // ExecuteScriptAsync does not wait for the async function's Promise and returns
-                    // "{}", so the fetch runs through DevTools Runtime.evaluate, which awaits it.
                     string base64 = await WebView2HttpFallback.EvaluatePromiseAsync(core, scriptFetch).ConfigureAwait(true);
                     if (String.IsNullOrWhiteSpace(base64))
                         throw new IOException("Chromium fetch returned empty update payload.");
